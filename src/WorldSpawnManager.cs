@@ -1124,7 +1124,7 @@ public class WorldSpawnManager : MonoBehaviour
 		
 		Powerup powerup = info.Prefab.GetComponent<Powerup>();
 		if( powerup != null &&
-			powerup.mType == Powerup.PowerupType.PU_Honey &&
+			powerup.mType == Powerup.PowerupType.PT_Boost &&
 			GameState.Instance().GetRotationPct() < 0.15f )
 		{
 			return false;
@@ -1576,7 +1576,7 @@ public class WorldSpawnManager : MonoBehaviour
 	private void InitPowerupFX()
 	{
 		const int initPowerupPoolSize = 2;
-		string[] powerupTypeNames = Enum.GetNames(typeof(ItemID));
+		string[] powerupTypeNames = Enum.GetNames(typeof(Powerup.PowerupType));
 		mPowerupEffectPools = new Queue<ParticleSystem>[powerupTypeNames.Length];
 		for(int i = 0; i < mPowerupPrefabs.Length; ++i)
 		{
@@ -2148,7 +2148,7 @@ public class WorldSpawnManager : MonoBehaviour
 			int      nextSpawnPoint 	= spawnInfo.gridIdx;
 			bool     disabled		= spawnInfo.disabled;
 
-		    if(nextSpawnPoint > maxIdx)
+		    if(nextSpawnPoint >= maxIdx)
 		    {
 		    	break;
 		    }

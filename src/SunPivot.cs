@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class SunPivot : MonoBehaviour
+{
+	public Light mSunLight;
+}
