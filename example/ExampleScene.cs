@@ -169,7 +169,7 @@ public class ExampleScene
 		return building;
 	}
 
-	GameObject Prefab(string name)
+	public GameObject Prefab(string name)
 	{
 		return Child(mPrefabs, name);
 	}
@@ -181,20 +181,19 @@ public class ExampleScene
 		return child;
 	}
 
-	/// <summary>The spawn manager's chunks, read as a debugger would.</summary>
 	public SpawnedChunk[] Chunks()
 	{
-		return (SpawnedChunk[])Field("mChunks");
+		return Field<SpawnedChunk[]>("mChunks");
 	}
 
-	/// <summary>The sky score texts the spawn manager holds.</summary>
 	public List<FloatingScoreText> SkyScores()
 	{
-		return (List<FloatingScoreText>)Field("skyScoreData");
+		return Field<List<FloatingScoreText>>("skyScoreData");
 	}
 
-	object Field(string name)
+	/// <summary>A private field of the spawn manager, read as a debugger would.</summary>
+	public T Field<T>(string name)
 	{
-		return typeof(WorldSpawnManager).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(spawnManager);
+		return (T)typeof(WorldSpawnManager).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(spawnManager);
 	}
 }

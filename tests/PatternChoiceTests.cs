@@ -3,8 +3,6 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 public class PatternChoiceTests : System.IDisposable
 {
 	readonly GameState game;
