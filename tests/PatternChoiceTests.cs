@@ -24,10 +24,10 @@ public class PatternChoiceTests : System.IDisposable
 		return specs.Select(s => new ChunkSpawnPattern { mMinStage = s.minStage, mStageFrequency = s.frequency, nextPatternIdx = s.next }).ToList();
 	}
 
-	static List<PatternSelection> Choose(List<ChunkSpawnPattern> patterns, List<PatternSelection> previous = null)
+	static List<PatternSelection> Choose(List<ChunkSpawnPattern> patterns, List<PatternSelection> previous = null, int stage = 0)
 	{
 		List<PatternSelection> chosen;
-		WorldSpawnManager.ChooseSpawnPatterns(0, patterns, previous, out chosen);
+		WorldSpawnManager.ChooseSpawnPatterns(stage, patterns, previous, out chosen);
 		return chosen;
 	}
 
@@ -49,11 +49,23 @@ public class PatternChoiceTests : System.IDisposable
 	[Fact]
 	public void SequenceFollowersAreAddedWithWeightZeroAndNeverChosenAlone()
 	{
-		List<ChunkSpawnPattern> patterns = Patterns((0, 1, 2), (0, 1, -1), (-1, 1, 3), (-1, 1, -1));
+		// The sequence 2, 3 loops back to 2: the walk stops at the repeat.
+		List<ChunkSpawnPattern> patterns = Patterns((0, 1, 2), (0, 1, -1), (-1, 1, 3), (-1, 1, 2));
 		List<PatternSelection> chosen = Choose(patterns);
 
 		Assert.Equal(new[] { 0, 1 }, chosen.Where(s => s.patternWeight > 0).Select(s => s.patternIdx).OrderBy(i => i));
 		Assert.Equal(new[] { 2, 3 }, chosen.Where(s => s.patternWeight == 0).Select(s => s.patternIdx));
+	}
+
+	[Fact]
+	public void OnlyPatternsMadeForTheStageAreChosen()
+	{
+		List<ChunkSpawnPattern> patterns = Patterns((0, 1, -1), (1, 1, -1), (0, 1, -1), (2, 1, -1));
+		patterns[0].mMaxStage = 0;
+		patterns[2].mMaxStage = 1;
+
+		Assert.Equal(new[] { 1, 2 }, Choose(patterns, null, 1).Select(s => s.patternIdx).OrderBy(i => i));
+		Assert.Empty(Choose(patterns.Skip(1).Take(1).ToList()));
 	}
 
 	[Fact]
