@@ -1144,7 +1144,7 @@ public class WorldSpawnManager : MonoBehaviour
 		int blocksRemaining = currentStageGridRemaining;
 		// After the jump, remaining is set to 1, so the next forward cell change reaches 0 and
 		// advances the stage.
-		float timeRemaining = GridSize() - (player.transform.position.x)/GridSize();
+		float timeRemaining = GridSize() - (player.transform.position.x)%GridSize();
 		player.transform.position += Vector3.right * (timeRemaining + blocksRemaining*GridSize());
 		currentStageGridRemaining = 1;
 		PostPlayerUpdate();
