@@ -23,6 +23,10 @@ public abstract class SceneTest : IDisposable
 		Powerup_RandomSpawner.lastTimeUsedRegionWarp = 0;
 		UICamera.disableInput = false;
 		UICamera.inputHasFocus = false;
+		UICamera.selectedObject = null;
+		// RTSInput keeps its profile and alt axes in statics.
+		RTSInput.altHorizAxis = RTSInput.altVertAxis = null;
+		RTSInput.SetControllerProfile("None", false);
 		scene = ExampleScene.Build();
 		game = scene.game;
 		sm = scene.spawnManager;
