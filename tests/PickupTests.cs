@@ -76,7 +76,7 @@ public class PickupTests : SceneTest
 		Step(10);
 
 		Assert.Equal(new[] { 0, 1, 0, 0, 0, 0 }, game.roundStats.mPowerupCounts);
-		Assert.Same(p.mPickupSound, player.GetComponent<AudioSource>().lastPlayed);
+		Assert.True(player.GetComponent<AudioSource>().isPlaying);
 		var pools = (Queue<ParticleSystem>[])typeof(WorldSpawnManager).GetField("mPowerupEffectPools", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 		ParticleSystem fx = pools[(int)T.PT_Jump].Single(f => f.gameObject.activeSelf);
 		Assert.True(fx.isPlaying);

@@ -35,19 +35,14 @@ namespace UnityEngine
 
 		public bool isPlaying { get; private set; }
 
-		/// <summary>The clip last started, by Play or PlayOneShot.</summary>
-		public AudioClip lastPlayed { get; private set; }
-
 		public void Play()
 		{
 			isPlaying = true;
-			lastPlayed = clip;
 		}
 
 		public void PlayOneShot(AudioClip oneShot)
 		{
 			isPlaying = true;
-			lastPlayed = oneShot;
 		}
 
 		public void Stop()

@@ -168,7 +168,7 @@ namespace UnityEngine
 				foreach (FieldInfo field in type.GetFields(flags))
 				{
 					bool serialized = field.IsPublic || field.IsDefined(typeof(SerializeField), false);
-					if (serialized && !field.IsNotSerialized && !field.IsInitOnly)
+					if (serialized && !field.IsDefined(typeof(NonSerializedAttribute), false) && !field.IsInitOnly)
 						field.SetValue(to, CopyValue(field.GetValue(from), copies));
 				}
 			}
