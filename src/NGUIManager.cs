@@ -16,7 +16,6 @@ public class NGUIManager : MonoBehaviour
 
 	public string DialogTitle { get; private set; }
 	public string DialogText { get; private set; }
-	public DialogType DialogKind { get; private set; }
 
 	bool mDialogActive;
 	System.Action mOnYes;
@@ -37,7 +36,6 @@ public class NGUIManager : MonoBehaviour
 	{
 		DialogTitle = title;
 		DialogText = text;
-		DialogKind = type;
 		mOnYes = onYes;
 		mOnNo = onNo;
 		mOnClose = onClose;
