@@ -165,17 +165,8 @@ namespace UnityEngine
 		/// </summary>
 		static void RunTriggers()
 		{
-			List<Collider> colliders = new List<Collider>();
-			List<Bounds> bounds = new List<Bounds>();
-			foreach (Component c in sComponents)
-			{
-				Collider collider = c as Collider;
-				if (!ReferenceEquals(collider, null) && !collider.mDestroyed && collider.enabled && collider.gameObject.activeInHierarchy)
-				{
-					colliders.Add(collider);
-					bounds.Add(collider.bounds);
-				}
-			}
+			List<Collider> colliders = LiveColliders().ToList();
+			List<Bounds> bounds = colliders.Select(c => c.bounds).ToList();
 
 			HashSet<long> overlaps = new HashSet<long>();
 			List<Collider[]> enters = new List<Collider[]>();
@@ -201,6 +192,12 @@ namespace UnityEngine
 				SendTrigger(pair[0], pair[1]);
 				SendTrigger(pair[1], pair[0]);
 			}
+		}
+
+		/// <summary>Enabled colliders on active objects: what triggers and ray casts see.</summary>
+		internal static IEnumerable<Collider> LiveColliders()
+		{
+			return sComponents.OfType<Collider>().Where(c => !c.mDestroyed && c.enabled && c.gameObject.activeInHierarchy);
 		}
 
 		static void SendTrigger(Collider to, Collider other)

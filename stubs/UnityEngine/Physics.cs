@@ -100,11 +100,9 @@ namespace UnityEngine
 		{
 			hitInfo = new RaycastHit();
 			bool found = false;
-			foreach (Component c in Engine.sComponents)
+			foreach (Collider collider in Engine.LiveColliders())
 			{
-				Collider collider = c as Collider;
-				if (ReferenceEquals(collider, null) || collider.mDestroyed || !collider.enabled ||
-					!collider.gameObject.activeInHierarchy || (layerMask & (1 << collider.gameObject.layer)) == 0)
+				if ((layerMask & (1 << collider.gameObject.layer)) == 0)
 					continue;
 				float distance;
 				if (collider.bounds.RayEnters(origin, direction, out distance) && distance <= maxDistance &&
