@@ -1,5 +1,7 @@
 // A small stand-in for the cInput input-mapping package: named actions with two bindings each,
-// and axes made of two actions, read from the engine's Input. No saved configuration.
+// and axes made of two actions, read from the engine's Input. A binding changed with ChangeKey is
+// the player's saved configuration, kept in PlayerPrefs; SetKey sets an action's defaults and takes
+// the saved bindings where that action has them.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -15,7 +17,8 @@ public static class cInput
 
 	public static void SetKey(string action, string primary, string secondary = "None")
 	{
-		mKeys[action] = new string[] { primary, secondary };
+		string saved = PlayerPrefs.GetString(SavedKey(action), "");
+		mKeys[action] = saved != "" ? saved.Split('\t') : new string[] { primary, secondary };
 	}
 
 	public static void SetAxis(string axis, string negativeAction, string positiveAction)
@@ -25,13 +28,22 @@ public static class cInput
 
 	public static void ChangeKey(string action, string primary, string secondary)
 	{
-		SetKey(action, primary, secondary);
+		mKeys[action] = new string[] { primary, secondary };
+		PlayerPrefs.SetString(SavedKey(action), primary + "\t" + secondary);
 	}
 
+	/// <summary>Forgets the bindings and the saved configuration.</summary>
 	public static void ResetInputs()
 	{
+		foreach (string action in mKeys.Keys)
+			PlayerPrefs.SetString(SavedKey(action), "");
 		mKeys.Clear();
 		mAxes.Clear();
+	}
+
+	static string SavedKey(string action)
+	{
+		return "cInput." + action;
 	}
 
 	/// <summary>Name of the binding in slot 1 or 2; "None" when unbound.</summary>

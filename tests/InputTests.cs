@@ -119,6 +119,19 @@ public class InputTests : SceneTest
 	}
 
 	[Fact]
+	public void ASavedConfigurationReachesTheStartWithoutItsEscapeKeys()
+	{
+		cInput.ChangeKey("MenuBack", "Escape", "Joystick1Button3");
+		cInput.ChangeKey("Pause", "Escape", "Joystick2Button6");
+		Engine.SetJoysticks(XBOX);
+		Step();
+
+		Assert.Equal("None/JoystickButton3", Keys("MenuBack"));
+		Assert.Equal("None/JoystickButton6", Keys("Pause"));
+		Assert.Equal("Space/JoystickButton0", Keys("Action"));
+	}
+
+	[Fact]
 	public void ANewPadOpensTheDialogOnceAndPausesPlay()
 	{
 		Step();

@@ -1,5 +1,5 @@
 // Stand-in for the game engine's frame loop and services, and the host's side of it: `Engine`
-// (a stand-in-only class) runs frames, feeds the devices and resets the scene. See ENGINE.md.
+// (a stand-in-only class) runs frames, feeds the devices and resets the scene.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 // Stand-in for the game engine (not the engine itself): its object model. Objects that compare
 // equal to null once destroyed, GameObjects with components, Instantiate that copies serialized
-// fields, and behaviours with messages and coroutines. See ENGINE.md in the design folder.
+// fields, and behaviours with messages and coroutines.
 using System;
 using System.Collections;
 using System.Collections.Generic;
