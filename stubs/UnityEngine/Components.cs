@@ -61,7 +61,7 @@ namespace UnityEngine
 				foreach (Component c in Engine.sComponents)
 				{
 					Camera camera = c as Camera;
-					if (!ReferenceEquals(camera, null) && !camera.mDestroyed && camera.enabled && camera.gameObject.activeInHierarchy)
+					if (!ReferenceEquals(camera, null) && Engine.Runs(camera))
 						return camera;
 				}
 				return null;

@@ -89,7 +89,8 @@ namespace UnityEngine
 			Input.sJoysticks = names;
 		}
 
-		static bool Runs(MonoBehaviour b)
+		/// <summary>Enabled, not destroyed, on an active object.</summary>
+		internal static bool Runs(Behaviour b)
 		{
 			return !b.mDestroyed && b.enabled && b.gameObject.activeInHierarchy;
 		}
