@@ -128,16 +128,14 @@ public class Powerup : SpawnObjectScriptBase
 	}
 	
 	/// <summary>
-	/// Only the first player contact counts; hit blocks repeats until the pickup is respawned or
-	/// reassigned.
+	/// Only the first player contact that collects the pickup counts; hit blocks repeats until
+	/// the pickup is respawned or reassigned.
 	/// </summary>
 	void OnTriggerEnter(Collider other)
 	{
 		Player player = GameState.Instance().mPlayer;
 		if (other == player.GetComponent<Collider>() && !hit)
 		{
-			hit = true;
-
 			PlayerStats stats = GameState.Instance().mStatsLogic;
 			PlayerCurrentStats playerStats = GameState.Instance().mStats;
 
@@ -165,6 +163,7 @@ public class Powerup : SpawnObjectScriptBase
 					}
 
 					// touch player
+					hit = true;
 					DoTouchPlayer(player);
 				}
 			}

@@ -529,7 +529,8 @@ public class WorldSpawnManager : MonoBehaviour
         ShaderModel = SystemInfo.graphicsShaderLevel;
 		subGridWidth = GridSize()/mChunkSubgridSubdivisions;
 		mCloudColor = Color.white;
-		mShadowPlaneObj = new GameObject();
+		if(!mShadowPlaneObj)
+			mShadowPlaneObj = new GameObject();
 		
 		stageCaches = new WorldStage[1];
 		for(int i = 0; i < 1; ++i)
@@ -1488,7 +1489,7 @@ public class WorldSpawnManager : MonoBehaviour
 		
 		Color startColor = RenderSettings.fogColor*0.95f;
 		// The blend material is copied so that each cloud can fade its colour independently; the
-		// shared material is restored at the end.
+		// shared material is restored at the end and the copy destroyed.
 		cloud.GetComponent<Renderer>().material = Instantiate(cloud.GetComponent<Renderer>().material) as Material;
 		Material mat = cloud.GetComponent<Renderer>().material;
 		while( blendLeft > 0.0f )
@@ -1502,6 +1503,7 @@ public class WorldSpawnManager : MonoBehaviour
 		{
 			cloud.GetComponent<Renderer>().material = mCloudMaterial;
 		}
+		Destroy(mat);
 	}
 	
 	#region Debugging
@@ -1904,7 +1906,7 @@ public class WorldSpawnManager : MonoBehaviour
 
     public static void EnableSpawnObject_Collision(SpawnObjectScriptBase obj, bool active)
     {
-        obj.SetSpawnableActive_Collision(true);
+        obj.SetSpawnableActive_Collision(active);
     }
 	
 	public SpawnObjectScriptBase GetBuildingFromBucket(int classIdx, Vector3 spawnPosition, Quaternion spawnRotation, bool executeSpawnEvents = true)

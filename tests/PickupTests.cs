@@ -243,7 +243,7 @@ public class PickupTests : SceneTest
 	}
 
 	[Fact]
-	public void ABuildingInBetweenBlocksTheGrabUntilThePickupIsHandedOutAgain()
+	public void ABuildingInBetweenBlocksTheGrabAndTheNextContactWithoutItCollects()
 	{
 		Begin();
 		Only(T.PT_Jump);
@@ -256,14 +256,6 @@ public class PickupTests : SceneTest
 		Assert.Equal("(280.0, 0.0, 0.0)", p.transform.position.ToString());
 
 		sm.RecycleBuildingIntoBucket(tower, ExampleScene.TOWER, true, false);
-		FlyTo(280);
-		Assert.Equal(0, Count(T.PT_Jump));
-
-		sm.RecycleBuildingIntoBucket(s, ExampleScene.SPAWNER, true, false);
-		s = Spawner(3000);
-		for (int i = 1; i < 20 && s.spawnedPowerup != p.gameObject; ++i)
-			s = Spawner(3000 + 10 * i);
-		s.transform.position = new Vector3(280, 0, 0);
 		FlyTo(280);
 		Assert.Equal(1, Count(T.PT_Jump));
 	}
