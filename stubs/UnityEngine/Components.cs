@@ -31,8 +31,6 @@ namespace UnityEngine
 
 	public class AudioSource : Behaviour
 	{
-		public AudioClip clip;
-
 		public bool isPlaying { get; private set; }
 
 		public void Play()
