@@ -205,7 +205,7 @@ public class Powerup_RandomSpawner : SpawnObjectScriptBase
 
 			Powerup p = spawnedPowerup.GetComponent<Powerup>();
 			p.SetOwnerSpawner(this, chosenPrefabIndex);
-			p.gameObject.tag = "spawned_powerups";
+			p.gameObject.tag = WorldSpawnManager.TAG_ACTIVE_POWERUP;
 			p.myTransform.parent = myTransform;
 		}
 		else
@@ -252,7 +252,7 @@ public class Powerup_RandomSpawner : SpawnObjectScriptBase
 				return false;
 		}
 
-		if (player && (int)info.mRequiredItemUnlock != 0 && !canSpawnWithUnlockReqs)
+		if (player && info.mRequiredItemUnlock != ItemID.Unset && !canSpawnWithUnlockReqs)
 			return false;
 
 		

@@ -253,28 +253,28 @@ public class RTSInput : MonoBehaviour
 
 		if (profile == null)
 		{
-			StringManager.SetReplacement("[BTN_MENUBACK]", GetStringReplacementForUICode("MenuBack"));
-			StringManager.SetReplacement("[BTN_MENUACTION]", GetStringReplacementForUICode("MenuAction"));
-			StringManager.SetReplacement("[BTN_ACTION]", GetStringReplacementForUICode("Action"));
-			StringManager.SetReplacement("[BTN_MENUPAGELEFT]", GetStringReplacementForUICode("MenuPageLeft"));
-			StringManager.SetReplacement("[BTN_MENUPAGERIGHT]", GetStringReplacementForUICode("MenuPageRight"));
+			StringManager.SetReplacement(BTN_MENUBACK_STRING, GetStringReplacementForUICode("MenuBack"));
+			StringManager.SetReplacement(BTN_MENUACTION_STRING, GetStringReplacementForUICode("MenuAction"));
+			StringManager.SetReplacement(BTN_ACTION_STRING, GetStringReplacementForUICode("Action"));
+			StringManager.SetReplacement(BTN_MENUPAGELEFT_STRING, GetStringReplacementForUICode("MenuPageLeft"));
+			StringManager.SetReplacement(BTN_MENUPAGERIGHT_STRING, GetStringReplacementForUICode("MenuPageRight"));
 		}
 		else
 		{
 			// Profiles take slot 2, the joystick binding, and show it as an image.
-			StringManager.SetReplacement("[BTN_ACTION]",
+			StringManager.SetReplacement(BTN_ACTION_STRING,
               ControllerProfiles.GetUIImageForProfile(profile, cInput.GetText("Action", 2), true));
 
-			 StringManager.SetReplacement("[BTN_MENUBACK]",
+			 StringManager.SetReplacement(BTN_MENUBACK_STRING,
 	              ControllerProfiles.GetUIImageForProfile(profile, cInput.GetText("MenuBack", 2), true));
 
-			StringManager.SetReplacement("[BTN_MENUACTION]",
+			StringManager.SetReplacement(BTN_MENUACTION_STRING,
               ControllerProfiles.GetUIImageForProfile(profile, cInput.GetText("MenuAction", 2), true));
 
-			StringManager.SetReplacement("[BTN_MENUPAGELEFT]",
+			StringManager.SetReplacement(BTN_MENUPAGELEFT_STRING,
              	 ControllerProfiles.GetUIImageForProfile(profile, cInput.GetText("MenuPageLeft", 2), true));
 
-			StringManager.SetReplacement("[BTN_MENUPAGERIGHT]",
+			StringManager.SetReplacement(BTN_MENUPAGERIGHT_STRING,
 				ControllerProfiles.GetUIImageForProfile(profile, cInput.GetText("MenuPageRight", 2), true));
 
 		}
