@@ -143,9 +143,7 @@ public class Powerup_RandomSpawner : SpawnObjectScriptBase
 	{
 		GameObject go = (GameObject)Instantiate(prefab, position, Quaternion.identity);
 		Powerup p = go.GetComponent<Powerup>();
-
-		Powerup powerup = go.GetComponent<Powerup>();
-		powerup.SetupSpawnable();
+		p.SetupSpawnable();
 		p.SetupTemplate_WorldLoaded();
 
 		if(Debug.isDebugBuild)

@@ -430,7 +430,6 @@ public class WorldSpawnManager : MonoBehaviour
 	    	GameEventGroup rootEventGroup = worldDef.gameEvents.rootGroup;
 	        Stack<GameEventBase> todoEvents = new Stack<GameEventBase>();
 	        todoEvents.Push(rootEventGroup);
-	        int numSpawnEvents = 0;
 	        extraSpawnAmounts = new Dictionary<int, int>();
 			// Counts spawn events per object class across the whole event tree; any class that
 			// appears gets 20 extra pooled buildings.
@@ -451,7 +450,6 @@ public class WorldSpawnManager : MonoBehaviour
 						{
 	                    	extraSpawnAmounts.Add(spawnedClassIndex, 1);
 						}
-	                    numSpawnEvents++;
 	                }
 	                else
 	                {
@@ -536,7 +534,7 @@ public class WorldSpawnManager : MonoBehaviour
 		for(int i = 0; i < 1; ++i)
 		{
 			WorldStage newStage = new WorldStage();
-			stageCaches[i] = (newStage);
+			stageCaches[i] = newStage;
 		}
 		
 		stageCacheIndex = 0;
@@ -1081,7 +1079,6 @@ public class WorldSpawnManager : MonoBehaviour
 			}
 		}
 
-		chosenPatterns = chosenPatterns;
 	}
 	
 	/// <summary>
@@ -1326,8 +1323,6 @@ public class WorldSpawnManager : MonoBehaviour
 				WorldStage theStage = stageCaches[stageCacheIndex];
 				int patternIdx = -1;
 				
-				bool warnAboutNoWeight = true;
-		
 				bool chunkDependsOnPrevious = false;
 				//look for a neighboring pattern that provides a sequence (we need to be ok with these, but not include them in the weighted randomization)
 				int neighboringChunkIdx = GetSpawnedChunkForSpace(gridX - 1, gridY);
@@ -1396,7 +1391,6 @@ public class WorldSpawnManager : MonoBehaviour
 		float gridSize = GridSize();
 		float playerX = playerTransform.position.x;
 
-		int numRowsSpawned = 0;
 		const int objectsPerFrame = 7;
 		buildingsSpawnedThisFrame = 0;
         // Caps pooled buildings placed per frame at about 7 to spread the cost. A row is always
@@ -1435,7 +1429,6 @@ public class WorldSpawnManager : MonoBehaviour
 				{
 					SpawnRow( chunk.gridX, chunk.gridY, nextSpawnRow, stageCaches[0], nextSpawnChunkIdx);
 				    ++chunk.nextSpawnRow;
-					numRowsSpawned++;
 					
 					buildingsSpawnedThisPass++;
 				}
@@ -2054,7 +2047,6 @@ public class WorldSpawnManager : MonoBehaviour
             }
         }
 
-		int numBuildingsSpawned = 0;
 		float spawnedComplexity = 0.0F;
 		for (int iClass = 0; iClass < numClasses; ++iClass)
 		{
@@ -2063,7 +2055,6 @@ public class WorldSpawnManager : MonoBehaviour
 			int numToSpawn = maxClassCounts[iClass] * NUM_CHUNKS + additionalAmt;
 			BuildingPool pool = mBuildingPoolBuckets[iClass];
 			int failures = 0;
-			string profileName = String.Empty;
 			while (pool.mPool.Count < numToSpawn)
 			{
 				while (pool.mPool.Count < numToSpawn)
@@ -2095,7 +2086,6 @@ public class WorldSpawnManager : MonoBehaviour
 						}
 						spawnedComplexity += worldDef.ObjectDefinitions[iClass].complexity;
 						RecycleBuildingIntoBucket(building, iClass, false, false);
-						numBuildingsSpawned++;
                         
 						// In delayed mode, yields about every 3 units of summed complexity,
 						// spreading instantiation over frames.
@@ -2161,9 +2151,6 @@ public class WorldSpawnManager : MonoBehaviour
 			}
 			else
 		    {
-		    	int localSpawnIdx = nextSpawnPoint - minIdx;
-		    	float worldPosX = gridX*GridSize() + row*subGridWidth;
-		    	float worldPosZ = gridY*GridSize() + localSpawnIdx*subGridWidth;
 		    	SpawnObjectInfo objectToSpawnInfo   = worldDef.ObjectDefinitions[iObjectToSpawn];
 				
 				Vector3 position    = WorldEditor.GetWorldPosition(nextSpawnPoint, worldPosStart) + objectToSpawnInfo.offset.ToVector();
@@ -2180,9 +2167,6 @@ public class WorldSpawnManager : MonoBehaviour
 				
 				buildingsSpawnedThisFrame++;
 
-	            Vector3 chunkStart = new Vector3(gridX * GridSize(), 0, gridY * GridSize());
-	            Vector3 chunkEnd = chunkStart + new Vector3(GridSize(), 0, GridSize());
-	            
 	            // Records which chunk owns the building, so CleanupChunks recycles it only when
 	            // this chunk leaves range.
 	            building.spawnedChunkIdx = chunkIndex;
@@ -2254,15 +2238,12 @@ public class WorldSpawnManager : MonoBehaviour
         
         for( int i = 0; i < teleportListHelper.Count; ++i )
         {
-            Vector3 posBeforeTransform = teleportListHelper[i].position;
             teleportListHelper[i].Translate(distToTeleport, 0, 0, Space.World);
-            Vector3 posAfter = teleportListHelper[i].position;
-            
         }
 
         teleportedDistanceTotal += -distToTeleport;
         // Keeps the player's grid cell in step with the shifted position, so the next update does
         // not read this as a cell change.
-        mPlayerGridX -= (int)gridsToTeleport;
+        mPlayerGridX -= gridsToTeleport;
     }
 }
