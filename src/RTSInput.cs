@@ -218,9 +218,9 @@ public class RTSInput : MonoBehaviour
 		Debug.Log("Connected controller changed, configuring input...");
 		
 		string newPlayerJoy = ControllerProfiles.GetPlayerJoystickName();
-		string currentProfileName = PlayerPrefs.GetString("controllerProfile", "None");
+		string savedJoystickName = PlayerPrefs.GetString("controllerProfile", "None");
 
-		if (!string.Equals(newPlayerJoy, currentProfileName) &&
+		if (!string.Equals(newPlayerJoy, savedJoystickName) &&
 			!string.Equals(newPlayerJoy, "None") &&
 			!NGUIManager.Instance().DialogIsActive())
 		{
@@ -230,7 +230,7 @@ public class RTSInput : MonoBehaviour
 				GameState.Instance().SetPaused(true);
 			}
 			
-			if (currentProfileName == "None")
+			if (savedJoystickName == "None")
 			{
 				PlayerPrefs.SetString("controllerProfile", ControllerProfiles.GetPlayerJoystickName());
 			}

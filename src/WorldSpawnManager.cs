@@ -202,12 +202,12 @@ public class WorldSpawnManager : MonoBehaviour
 		Vector3 playerDestPos = playerPos + mPlayer.mDesiredVelocity * 0.1f;
 		// Rect x runs along world z and Rect y along world x; the box covers 0.1 s of desired
 		// movement, padded by MAX_BUILDING_SIZE on each side.
-		float halfTimespan = playerDestPos.x - playerPos.x + 2.0f*MAX_BUILDING_SIZE;
+		float xExtent = playerDestPos.x - playerPos.x + 2.0f*MAX_BUILDING_SIZE;
 		mPotentialCollisionRect = new Rect(
 			Mathf.Min(playerPos.z,playerDestPos.z) - MAX_BUILDING_SIZE,
 			playerPos.x - MAX_BUILDING_SIZE,
 			Mathf.Abs(playerDestPos.z - playerPos.z) + 2.0F*MAX_BUILDING_SIZE,
-			halfTimespan);
+			xExtent);
 						  
         DistanceSinceCloudSpawn += (float)mPlayer.LastFrameDist();
         DistanceSincePowerupSpawn += (float)mPlayer.LastFrameDist();
@@ -216,11 +216,11 @@ public class WorldSpawnManager : MonoBehaviour
 
 		// Both view planes pass through a point 10 units behind the player and open at 45 degrees
 		// to either side.
-		Vector3 playerLeftBoundary = mPlayer.transform.position + new Vector3(-10.0F, 0, 0);
+		Vector3 behindPlayer = mPlayer.transform.position + new Vector3(-10.0F, 0, 0);
 		Vector3 leftPlaneNormal = new Vector3(0.7F, 0, 0.7F);
 		Vector3 rightPlaneNormal = new Vector3(0.7F, 0, -0.7F);
-		playerLeftVisPlane = new Plane(leftPlaneNormal, playerLeftBoundary);
-		playerRightVisPlane = new Plane(rightPlaneNormal, playerLeftBoundary);
+		playerLeftVisPlane = new Plane(leftPlaneNormal, behindPlayer);
+		playerRightVisPlane = new Plane(rightPlaneNormal, behindPlayer);
 		
 		MovementManager.UpdateAll();
 		
@@ -266,10 +266,10 @@ public class WorldSpawnManager : MonoBehaviour
         int numToDisable = (toBeDisabled.Count < maxToDisable) ? toBeDisabled.Count : maxToDisable;
 		for( int i = 0; i < numToDisable; ++i )
 		{
-            SpawnObjectScriptBase space = toBeDisabled.Dequeue();
-			if( space != null && space.recycled )
+            SpawnObjectScriptBase obj = toBeDisabled.Dequeue();
+			if( obj != null && obj.recycled )
 			{
-				EnableSpawnableObject(space, false);
+				EnableSpawnableObject(obj, false);
 			}
 		}
 		
@@ -1142,8 +1142,8 @@ public class WorldSpawnManager : MonoBehaviour
 		int blocksRemaining = currentStageGridRemaining;
 		// After the jump, remaining is set to 1, so the next forward cell change reaches 0 and
 		// advances the stage.
-		float timeRemaining = GridSize() - (player.transform.position.x)%GridSize();
-		player.transform.position += Vector3.right * (timeRemaining + blocksRemaining*GridSize());
+		float distToBlockEnd = GridSize() - (player.transform.position.x)%GridSize();
+		player.transform.position += Vector3.right * (distToBlockEnd + blocksRemaining*GridSize());
 		currentStageGridRemaining = 1;
 		PostPlayerUpdate();
 	}
@@ -1311,9 +1311,9 @@ public class WorldSpawnManager : MonoBehaviour
 			const int atLeastStageIdx = 0;
 			// Within the last two blocks of a finite stage, no pattern is assigned, so those
 			// chunks stay empty between stages.
-			bool allowRandomPattern = currentStageGridRemaining <= 2 && !(worldDef.stageLengthOverride == -1);
+			bool inLastStageBlocks = currentStageGridRemaining <= 2 && !(worldDef.stageLengthOverride == -1);
 			// spawning non-terminating section, allow patterns
-			if( !allowRandomPattern && (stageProgress+gridXDiff >= atLeastStageIdx) )
+			if( !inLastStageBlocks && (stageProgress+gridXDiff >= atLeastStageIdx) )
 			{
 				bCanSpawnPattern = true;
 			}
